@@ -128,9 +128,9 @@ namespace TrainArchitect
         {
             // Without a model, lamps and windows are not shown.
             if (holder == null) return;
-            (reversed ? lampsRear : lampsFront).Set(trainFront, .4f, light: true);
-            (reversed ? lampsFront : lampsRear).Set(trainRear,  .08f, light: false);
-            windows.Set(inside ? new Color(1f, .85f, .6f) * .6f : Color.black, .05f, light: true);
+            (reversed ? lampsRear : lampsFront).Set(trainFront, .4f, cast: true);
+            (reversed ? lampsFront : lampsRear).Set(trainRear,  .08f, cast: false);
+            windows.Set(inside ? new Color(1f, .85f, .6f) * .6f : Color.black, .05f, cast: true);
         }
 
         // ── where it is ─────────────────────────────────────────────────────
@@ -319,7 +319,7 @@ namespace TrainArchitect
                             loader.Want(mg.maker, mg.part_no, g =>
                             {
                                 // Millimetres to metres: 200 mm gives .2.
-                                mine.SetModel(g, mg.length_mm / 1000f);
+                                mine.SetModel(g, (float)mg.length_mm / 1000f);
                             });
                         }
                     }

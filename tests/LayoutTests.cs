@@ -1,0 +1,26 @@
+using Newtonsoft.Json;
+using TrainArchitect;
+using UnityEngine;
+using Xunit;
+
+public class LayoutTests
+{
+    const string Loop = @"{ ""name"": ""loop"", ""edges"": [
+        { ""id"": ""e1"", ""length_mm"": 2000, ""points"": [[0,0,0],[1000,0,0],[2000,0,0]] },
+        { ""id"": ""e2"", ""length_mm"": 2000, ""points"": [[2000,0,0],[2000,1000,0],[2000,2000,0]] } ],
+      ""sections"": [ { ""id"": ""s1"", ""parts"": [[[0,0,0],[2000,0,0]]] } ] }";
+
+    [Fact]
+    public void GeometryBuildsTrackWithEdgesAndSections()
+    {
+        var g = JsonConvert.DeserializeObject<Geometry>(Loop);
+        var track = new TrackBuilder();
+        GameObject root = track.Build(g, null);
+
+        Assert.Equal("Layout loop", root.name);
+        Assert.Equal(new Vector3(1f, 0f, 0f), track.EdgeCentre("e1"));
+        Assert.Equal(new Vector3(2f, 0f, -1f), track.EdgeCentre("e2"));
+        Assert.True(track.sections.ContainsKey("s1"));
+        Assert.Null(track.EdgeCentre("nope"));
+    }
+}
