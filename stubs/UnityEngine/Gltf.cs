@@ -53,11 +53,11 @@ namespace GLTFast
                     // Mirroring x turns the winding, so each triangle's last two corners swap.
                     var tris = new List<int>();
                     for (var i = 0; i + 2 < indices.Count; i += 3) tris.AddRange(new[] { first + indices[i], first + indices[i + 2], first + indices[i + 1] });
-                    mesh.SetVertices(vertices);
                     mesh.SetTriangles(tris, sub++);
                     var m = new UnityEngine.Material(Shader.Find("glTF/PbrMetallicRoughness")) { name = p.Material?.Name ?? "default" };
                     materials.Add(m);
                 }
+                mesh.SetVertices(vertices);
                 mesh.RecalculateNormals();
                 mesh.RecalculateBounds();
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;

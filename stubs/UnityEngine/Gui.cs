@@ -97,7 +97,7 @@ namespace UnityEngine
         {
             if (press == null || pressed || !enabled) return false;
             var t = (text ?? "").Trim();
-            if (t != press && !t.StartsWith(press, StringComparison.Ordinal)) return false;
+            if (!t.StartsWith(press, StringComparison.Ordinal)) return false;
             pressed = true;
             return true;
         }
