@@ -23,4 +23,23 @@ public class LayoutTests
         Assert.True(track.sections.ContainsKey("s1"));
         Assert.Null(track.EdgeCentre("nope"));
     }
+
+    [Fact]
+    public void ShippedDemoBuildsAndItsFramesShowTheTrains()
+    {
+        var dir = System.IO.Path.Combine(System.AppContext.BaseDirectory, "StreamingAssets");
+        var result = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "demo-geometry.json")));
+        var track = new TrackBuilder();
+        track.Build(result["data"].ToObject<Geometry>(), null);
+        var frame = JsonConvert.DeserializeObject<Frame>(System.IO.File.ReadAllLines(System.IO.Path.Combine(dir, "demo-frames.jsonl"))[0]);
+        track.ApplyFrame(frame);
+        var trains = new TrainViews(null);
+        trains.ApplyFrame(frame);
+
+        Assert.Equal("QueryResult", (string)result["type"]);
+        Assert.True(track.sections["s3"].activeSelf);
+        Assert.False(track.sections["s1"].activeSelf);
+        Assert.Equal(3, trains.vehicles.Count);
+        Assert.True(track.turnouts.ContainsKey("t1"));
+    }
 }
