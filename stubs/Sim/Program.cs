@@ -3,8 +3,8 @@
 // (a QueryResult line, as the demo's), Query model with the .glb of a model it was given (--model maker part_no
 // file.glb, base64, with the animation and lamps of a file.json beside it), Select with a Selection of the same
 // ids, and anything else unknown with an Error. It plays the frames file (one Frame line each) at 10 Hz times the
-// last SimControl time_factor, stops on pause and goes on on play, and sends LayoutChanged when the geometry
-// file is written to. It simulates nothing: the frames are a recording.
+// last SimControl time_factor; on pause it holds the frame and its time, marked not running, until play. It sends
+// LayoutChanged when the geometry file is written to. It simulates nothing: the frames are a recording.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -113,7 +113,7 @@ static class Sim
                 var action = msg["action"];
                 switch ((string)action?["action"])
                 {
-                    case "pause": running = false; Send(Current()); return null;
+                    case "pause": running = false; return null;
                     case "play": running = true; return null;
                     case "time_factor" when (double?)action["factor"] > 0: factor = (double)action["factor"]; return null;
                     default: return Error("unknown action " + action?.ToString(Formatting.None));
@@ -145,7 +145,8 @@ static class Sim
                 catch (IOException) { clients.Remove(c); }
     }
 
-    /// <summary>Every tenth of a second: a frame while running, LayoutChanged when the geometry file changed.</summary>
+    /// <summary>Every tenth of a second: the current frame, its time held while paused, and LayoutChanged when the
+    /// geometry file changed.</summary>
     static void Play()
     {
         var written = File.GetLastWriteTimeUtc(geometryPath);
@@ -159,8 +160,7 @@ static class Sim
                 Console.WriteLine("sim: geometry changed");
                 Send(new JObject { ["type"] = "LayoutChanged" });
             }
-            if (!running) continue;
-            simMs += 100 * factor;
+            if (running) simMs += 100 * factor;
             Send(Current());
         }
     }
