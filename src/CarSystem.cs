@@ -235,7 +235,7 @@ namespace TrainArchitect
 
         public void OnEvent(JToken ev)
         {
-            if (root == null || ev == null || (string)ev["kind"] != "CarTrigger") return;
+            if (root == null || ev == null || ev["kind"]?.ToString() != "CarTrigger") return;
             var src = (string)ev["source"];
             // If the source is missing or is not a known magnet or beacon, the event's x and y are
             // used with a z of 0.

@@ -4,7 +4,8 @@
 // file.glb, base64, with the animation and lamps of a file.json beside it), Select with a Selection of the same
 // ids, and anything else unknown with an Error. It plays the frames file (one Frame line each) at 10 Hz times the
 // last SimControl time_factor; on pause it holds the frame and its time, marked not running, until play. It sends
-// LayoutChanged when the geometry file is written to. It simulates nothing: the frames are a recording.
+// LayoutChanged when the geometry file is written to, and each line typed on its stdin to every viewer as it is
+// (Photo, Window, Sensor, Event ... as the real server would send them). It simulates nothing: the frames are a recording.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,6 +42,7 @@ static class Sim
         listener.Start();
         Console.WriteLine($"sim: listening on {IPAddress.Loopback}:{port}, {frames.Length} frames, {models.Count} models");
         new Thread(Play) { IsBackground = true }.Start();
+        new Thread(() => { string typed; while ((typed = Console.ReadLine()) != null) if (typed.Trim().Length > 0) Send(typed); }) { IsBackground = true }.Start();
         while (true)
         {
             var client = listener.AcceptTcpClient();
@@ -136,9 +138,10 @@ static class Sim
         return f;
     }
 
-    static void Send(JObject message)
+    static void Send(JObject message) => Send(message.ToString(Formatting.None));
+
+    static void Send(string line)
     {
-        var line = message.ToString(Formatting.None);
         lock (clients)
             foreach (var c in clients.ToList())
                 try { c.WriteLine(line); }
