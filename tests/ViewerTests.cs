@@ -183,4 +183,116 @@ public class ViewerTests
         Assert.True(World.Until(() => sim.Count("\"type\":\"Hello\"") == 2 && sim.Count("\"what\":\"model\"") == 6));
         Assert.Equal(2, sim.Count("\"what\":\"geometry\""));
     }
+
+    [Fact]
+    public void TrainRowsAndTabFollowATrainAndCabHidesTheLabels()
+    {
+        using var sim = new FakeSim();
+        Live(sim);
+
+        InputFeed.Key(KeyCode.C);
+        World.Run(2);
+        Assert.Contains("A @", GUI.Screen);
+        InputFeed.Button("A ");
+        World.Run(2);
+        Assert.Contains("> A", GUI.Screen);
+        InputFeed.Key(KeyCode.Tab);
+        World.Run(2);
+        Assert.Contains("> B", GUI.Screen);
+        InputFeed.Key(KeyCode.C);
+        World.Run(2);
+        Assert.DoesNotContain("A @", GUI.Screen);
+        InputFeed.Key(KeyCode.O);
+        World.Run(2);
+        Assert.Contains("A @", GUI.Screen);
+    }
+
+    [Fact]
+    public void OccupiedAndXRayToggleFromKeysAndPanelAndTheChoiceIsStored()
+    {
+        using var sim = new FakeSim();
+        var viewer = Live(sim);
+
+        InputFeed.Key(KeyCode.H);
+        InputFeed.Key(KeyCode.X);
+        World.Run(2);
+        Assert.False(Find(viewer, "s3").gameObject.activeSelf);
+        Assert.Contains("[ ] Occupied sections", GUI.Screen);
+        Assert.Contains("[x] X-ray", GUI.Screen);
+        PlayerPrefs.Reload();
+        Assert.Equal(0, PlayerPrefs.GetInt("view.occupied", 1));
+        InputFeed.Button("Occupied sections");
+        World.Run(2);
+        Assert.Equal(1, PlayerPrefs.GetInt("view.occupied", 0));
+    }
+
+    [Fact]
+    public void ResolutionButtonStepsToTheNextSizeAndF11GoesFullScreen()
+    {
+        using var sim = new FakeSim();
+        Live(sim);
+
+        InputFeed.Button("Resolution: native");
+        World.Run(2);
+        Assert.Equal(1920, Screen.width);
+        Assert.Contains("Resolution: 1920 x 1080", GUI.Screen);
+        Assert.Equal("1920x1080", PlayerPrefs.GetString("view.resolution"));
+        InputFeed.Key(KeyCode.F11);
+        World.Run(1);
+        Assert.True(Screen.fullScreen);
+    }
+
+    [Fact]
+    public void ShowHidesThePanelAndNSwitchesTheTimeOfDay()
+    {
+        using var sim = new FakeSim();
+        Live(sim);
+        var day = DayLight.now;
+
+        InputFeed.Key(KeyCode.S);
+        InputFeed.Key(KeyCode.N);
+        World.Run(2);
+        Assert.DoesNotContain("Trainroom Architect 3D", GUI.Screen);
+        Assert.NotEqual(day, DayLight.now);
+        InputFeed.Key(KeyCode.S);
+        World.Run(2);
+        Assert.Contains("Trainroom Architect 3D", GUI.Screen);
+    }
+
+    [Fact]
+    public void RightDragTurnsAndTheWheelZoomsTheCamera()
+    {
+        using var sim = new FakeSim();
+        Live(sim);
+        World.Run(20);
+        var cam = Camera.main.transform;
+        var start = cam.position;
+
+        InputFeed.Move(new Vector2(600, 300)); InputFeed.Press(1); World.Run(1);
+        InputFeed.Move(new Vector2(700, 300)); World.Run(1);
+        InputFeed.Release(1); World.Run(20);
+        var turned = cam.position;
+        InputFeed.Scroll(3f); World.Run(1);
+        InputFeed.Scroll(0f); World.Run(20);
+
+        Assert.NotEqual(start, turned);
+        Assert.NotEqual(turned, cam.position);
+    }
+
+    [Fact]
+    public void WithNoSimulatorTheBundledDemoPlays()
+    {
+        World.Reset();
+        var viewer = new GameObject("TrainArchitect").AddComponent<Viewer>();
+        World.Run(1);
+        int closed;
+        using (var gone = new FakeSim()) closed = gone.Port;
+        viewer.Reconnect("127.0.0.1", closed);
+
+        Assert.True(World.Until(() => viewer.Demo));
+        Assert.Null(viewer.Playing);
+        Assert.StartsWith("no simulator: playing the recorded demo", viewer.Status);
+        Assert.True(World.Until(() => GUI.Screen.Contains("t = 1.0 s") && GUI.Screen.Contains("A @")));
+        Assert.DoesNotContain("[Pause]", GUI.Screen);
+    }
 }
