@@ -295,4 +295,16 @@ public class ViewerTests
         Assert.True(World.Until(() => GUI.Screen.Contains("t = 1.0 s") && GUI.Screen.Contains("A @")));
         Assert.DoesNotContain("[Pause]", GUI.Screen);
     }
+
+    [Fact]
+    public void EmptyGeometryReplacesTheLayoutWithAnEmptyOne()
+    {
+        using var sim = new FakeSim();
+        var viewer = Live(sim);
+
+        sim.Send("{\"type\":\"QueryResult\",\"what\":\"geometry\",\"data\":{}}", World.Frames[1]);
+
+        Assert.True(World.Until(() => Layout(viewer) == null));
+        Assert.Equal(0, Engine.Exceptions);
+    }
 }
