@@ -38,7 +38,7 @@ public sealed class FakeSim : IDisposable
                     }) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException) { }
+            catch (SocketException) { } catch (InvalidOperationException) { }
         }) { IsBackground = true }.Start();
     }
 

@@ -61,11 +61,12 @@ namespace UnityEngine
                 b.started = true;
                 if (Call(b, "Start") is IEnumerator routine) StartCoroutine(b, routine);
             }
-            foreach (var b in Live()) Call(b, "Update");
+            // A behaviour added after the Start pass waits for the next frame's: Start always comes first.
+            foreach (var b in Live()) if (b.started) Call(b, "Update");
             Resume(false);
-            foreach (var b in Live()) Call(b, "LateUpdate");
+            foreach (var b in Live()) if (b.started) Call(b, "LateUpdate");
             GUI.BeginFrame();
-            foreach (var b in Live()) Call(b, "OnGUI");
+            foreach (var b in Live()) if (b.started) Call(b, "OnGUI");
             GUI.EndFrame();
             Resume(true);
             foreach (var o in destroying.ToArray()) DestroyNow(o);
