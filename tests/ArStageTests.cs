@@ -10,27 +10,13 @@ using Xunit;
 /// <summary>The AR scene's ArStage on the AR stand-ins, saved layouts, and the player run with its command line.</summary>
 public class ArStageTests
 {
-    /// <summary>The AR scene's objects as the scene holds them, and the stage, running until the layout is placed.</summary>
-    static ArStage Scene()
+    /// <summary>The AR scene as the player builds it, running until the layout is placed.</summary>
+    static void Scene()
     {
         World.Reset();
         Application.isEditor = true;
-        new GameObject("AR Session").AddComponent<ARSession>();
-        var origin = new GameObject("XR Origin");
-        origin.SetActive(false);
-        origin.AddComponent<ARPlaneManager>();
-        origin.AddComponent<AROcclusionManager>();
-        var cam = new GameObject("AR Camera") { tag = "MainCamera" };
-        cam.transform.SetParent(origin.transform, false);
-        cam.transform.localPosition = new Vector3(0f, 1.4f, -1.2f);
-        cam.transform.localRotation = Quaternion.Euler(40f, 0f, 0f);
-        cam.AddComponent<Camera>();
-        cam.AddComponent<ARCameraBackground>();
-        var stage = new GameObject("AR Stage").AddComponent<ArStage>();
-        stage.arRoot = origin;
-        stage.raycasts = origin.AddComponent<ARRaycastManager>();
+        Runner.ArScene(typeof(ArStage).Assembly);
         Assert.True(World.Until(() => GameObject.Find("Layout anchor") != null));
-        return stage;
     }
 
     static Transform Stage => GameObject.Find("Layout stage").transform;
@@ -114,14 +100,12 @@ public class ArStageTests
     }
 
     [Fact]
-    public void ThePlayerTakesTheShotAtNightInTheGivenSizeAndQuits()
+    public async System.Threading.Tasks.Task ThePlayerTakesTheShotAtNightInTheGivenSizeAndQuits()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root);
         var shot = Path.Combine(Path.GetTempPath(), "ta-tests", Guid.NewGuid().ToString("N"), "shot.png");
         int closed;
         using (var gone = new FakeSim()) closed = gone.Port;
-        var run = new ProcessStartInfo("dotnet", Path.Combine(root, "stubs/Runner/bin/Debug/net10.0/Runner.dll") +
+        var run = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Runner.dll") +
             " --shot " + shot + " 4 --shot-view 0.5,0,2,30,0 --night --resolution 640x480 --port " + closed)
             { RedirectStandardOutput = true, RedirectStandardInput = true };
         run.Environment["XDG_DATA_HOME"] = Path.GetDirectoryName(shot);
@@ -129,7 +113,8 @@ public class ArStageTests
         var output = player.StandardOutput.ReadToEndAsync();
 
         Assert.True(player.WaitForExit(30000));
-        Assert.Contains("playing the recorded demo", output.Result);
+        var text = await output;
+        Assert.Contains("playing the recorded demo", text);
         var png = File.ReadAllBytes(shot);
         Assert.Equal(640, png[18] << 8 | png[19]);
         Assert.Equal(480, png[22] << 8 | png[23]);
@@ -138,6 +123,6 @@ public class ArStageTests
         var row = new byte[4];
         pixels.ReadExactly(row);
         Assert.True(row[1] < 30, "a night sky, not the day's grey");
-        Assert.Contains("quit", output.Result);
+        Assert.Contains("quit", text);
     }
 }

@@ -16,7 +16,7 @@ using System.Threading;
 using UnityEngine;
 using UnityEngine.XR.ARFoundation;
 
-static class Runner
+public static class Runner
 {
     static readonly ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
     static readonly Queue<Action> steps = new Queue<Action>();
@@ -54,7 +54,7 @@ static class Runner
     }
 
     /// <summary>The AR scene's objects, as the scene file would hold them.</summary>
-    static void ArScene(Assembly code)
+    public static void ArScene(Assembly code)
     {
         new GameObject("AR Session").AddComponent<ARSession>();
         var origin = new GameObject("XR Origin");

@@ -48,6 +48,9 @@ namespace UnityEngine
         static IEnumerable<MonoBehaviour> Live() =>
             objects.ToArray().Where(g => g.activeInHierarchy).SelectMany(g => g.components.ToArray()).OfType<MonoBehaviour>().Where(b => b != null && b.enabled);
 
+        /// <summary>A behaviour added after the frame's Start pass waits for the next one's: Start always comes first.</summary>
+        static IEnumerable<MonoBehaviour> Started() => Live().Where(b => b.started);
+
         /// <summary>Runs one frame of dt seconds.</summary>
         public static void Frame(float dt)
         {
@@ -61,12 +64,11 @@ namespace UnityEngine
                 b.started = true;
                 if (Call(b, "Start") is IEnumerator routine) StartCoroutine(b, routine);
             }
-            // A behaviour added after the Start pass waits for the next frame's: Start always comes first.
-            foreach (var b in Live()) if (b.started) Call(b, "Update");
+            foreach (var b in Started()) Call(b, "Update");
             Resume(false);
-            foreach (var b in Live()) if (b.started) Call(b, "LateUpdate");
+            foreach (var b in Started()) Call(b, "LateUpdate");
             GUI.BeginFrame();
-            foreach (var b in Live()) if (b.started) Call(b, "OnGUI");
+            foreach (var b in Started()) Call(b, "OnGUI");
             GUI.EndFrame();
             Resume(true);
             foreach (var o in destroying.ToArray()) DestroyNow(o);
