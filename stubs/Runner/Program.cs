@@ -98,7 +98,8 @@ public static class Runner
                 case "drag":
                 {
                     var b = int.Parse(w[1]); Vector2 from = At(w, 2), to = At(w, 4);
-                    steps.Enqueue(() => { InputFeed.Move(from); InputFeed.Press(b); });
+                    steps.Enqueue(() => InputFeed.Move(from));
+                    steps.Enqueue(() => InputFeed.Press(b));
                     for (var i = 1; i <= 10; i++) { var p = from + (to - from) * (i / 10f); steps.Enqueue(() => InputFeed.Move(p)); }
                     steps.Enqueue(() => InputFeed.Release(b));
                     break;
