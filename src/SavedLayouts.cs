@@ -29,8 +29,8 @@ namespace TrainArchitect
         readonly Queue<string> frames = new Queue<string>();
         string folder;
         /// <summary>
-        /// Set by Geometry and cleared by the next write, so geometry.json is written once per
-        /// Geometry call.
+        /// Set by Geometry and cleared by the next write, or put back when it fails, so
+        /// geometry.json is written once per Geometry call.
         /// </summary>
         string geometryLine;
         // Lines already on disk from an earlier run; the frames are not rewritten
@@ -217,7 +217,13 @@ namespace TrainArchitect
                     if (m != null) Replace(Path.Combine(dir, "models.jsonl"), w => m.ForEach(w.WriteLine));
                     if (f != null) Replace(Path.Combine(dir, "frames.jsonl"), w => Array.ForEach(f, w.WriteLine));
                 }
-                catch (Exception e) { Debug.LogWarning("saving the layout: " + e.Message); }
+                catch (Exception e)
+                {
+                    Debug.LogWarning("saving the layout: " + e.Message);
+                    // What failed is pending again for the next write, unless another layout has
+                    // taken the folder over since.
+                    if (dir == folder) { geometryLine = geometryLine ?? geo; modelsDirty |= m != null; framesDirty |= f != null; }
+                }
             };
             // Flush runs the job inline. Otherwise it runs on the thread pool, and writing lets
             // the next call see whether it has finished.

@@ -97,6 +97,18 @@ public class ArStageTests
         Assert.Equal("layout", SavedLayouts.Folder("  "));
         Assert.False(SavedLayouts.Has("other"));
         Assert.Equal("demo", SavedLayouts.List().Single().name);
+
+        // A write that fails, here on a file standing where the folder goes, is made by the next.
+        g.name = "blocked";
+        File.WriteAllText(Path.Combine(SavedLayouts.Dir, "blocked"), "");
+        var third = new SavedLayouts();
+        third.Geometry(g, World.Geometry);
+        third.Frame(World.Frames[0]);
+        third.Flush();
+        File.Delete(Path.Combine(SavedLayouts.Dir, "blocked"));
+        third.Flush();
+        Assert.True(SavedLayouts.Load("blocked", out _, out _, out frames));
+        Assert.Single(frames);
     }
 
     [Fact]
