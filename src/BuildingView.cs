@@ -182,6 +182,8 @@ namespace TrainArchitect
             var gltf = new GltfImport();
             bool ok = await gltf.Load(Convert.FromBase64String((string)data["glb"]));
             if (!ok) { Debug.LogWarning($"could not load the model of {key}"); return; }
+            // Another reply for the same model may have finished loading meanwhile and placed it.
+            if (models.ContainsKey(key)) return;
             // Stored before the waiters run, so a Want made from inside a callback gets the model
             // at once.
             models[key] = gltf;

@@ -65,6 +65,8 @@ namespace TrainArchitect
         // ── a model from a download ───────────────────────────────────────
         public async void SetModel(GLTFast.GltfImport gltf, float lengthM)
         {
+            // A vehicle removed while its model was on its way gets none.
+            if (go == null) return;
             // the model is turned round and goes under a holder that is posed from the frames
             var pivot = new GameObject("model holder").transform;
             pivot.SetParent(go.transform, false);
@@ -173,6 +175,8 @@ namespace TrainArchitect
                 c.transform.SetParent(go.transform, worldPositionStays: true);
                 Object.Destroy(c.GetComponent<Collider>());
                 c.GetComponent<Renderer>().sharedMaterial = material;
+                // Hidden under a loaded model, like the boxes made before it.
+                c.SetActive(holder == null);
                 bodies.Add(c);
             }
             while (bodies.Count > points.Length - 1)

@@ -197,6 +197,8 @@ namespace TrainArchitect
             ghosts.Clear();
             saved.Clear();
             hidden.Clear();
+            // Off, so the next Set(true) sweeps the new layout at once.
+            On = false;
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Linq;
 using Newtonsoft.Json;
 using TrainArchitect;
 using UnityEngine;
@@ -41,5 +42,22 @@ public class LayoutTests
         Assert.False(track.sections["s1"].activeSelf);
         Assert.Equal(3, trains.vehicles.Count);
         Assert.True(track.turnouts.ContainsKey("t1"));
+    }
+
+    [Fact]
+    public void AVehicleModelKeepsTheBoxesHiddenWhenTheVehicleGainsAJoint()
+    {
+        World.Reset();
+        var loader = new BuildingViews((maker, partNo) => { });
+        var trains = new TrainViews(null) { loader = loader };
+        trains.models["B1"] = new VehicleModelGeom { id = "B1", maker = "demo", part_no = "house", length_mm = 120 };
+        trains.ApplyFrame(JsonConvert.DeserializeObject<Frame>(World.Frames[0]));
+        var glb = System.Convert.ToBase64String(System.IO.File.ReadAllBytes(System.IO.Path.Combine(World.Assets, "demo-house.glb")));
+        loader.ModelArrived(Newtonsoft.Json.Linq.JObject.Parse("{\"maker\":\"demo\",\"part_no\":\"house\",\"glb\":\"" + glb + "\"}"));
+        trains.ApplyFrame(JsonConvert.DeserializeObject<Frame>(World.Frames[0].Replace("\"front\":[870,-80,0]", "\"front\":[870,-80,0],\"joints\":[[810,-80,0]]")));
+
+        var boxes = trains.vehicles["B1"].go.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("B1 body")).ToList();
+        Assert.Equal(2, boxes.Count);
+        Assert.All(boxes, b => Assert.False(b.gameObject.activeSelf));
     }
 }

@@ -224,6 +224,11 @@ public class ViewerTests
         InputFeed.Button("Occupied sections");
         World.Run(2);
         Assert.Equal(1, PlayerPrefs.GetInt("view.occupied", 0));
+
+        // A rebuild under X-ray hides the new layout's tunnels as it comes.
+        sim.Send(World.Geometry.Replace("{\"id\":\"e2\",", "{\"id\":\"e2\",\"tunnel\":true,"));
+        Assert.True(World.Until(() => Find(viewer, "Tunnels") != null));
+        Assert.False(Find(viewer, "Tunnels").GetComponent<Renderer>().enabled);
     }
 
     [Fact]
