@@ -224,9 +224,9 @@ namespace TrainArchitect {
             Color rough = new Color(0.58f, 0.55f, 0.33f);
             float sod = Fbm(x, y, 4, 4, 1);
             float patch = Fbm(x, y, 8, 3, 7);
-            Color c = Color.Lerp(dead, grassed, Mathf.SmoothStep(0.25f, 0.65f, sod));
-            c = Color.Lerp(c, grazed, Mathf.SmoothStep(0.55f, 0.85f, patch) * 0.8f);
-            float rafts = Mathf.SmoothStep(0.6f, 0.75f, Fbm(x, y, 4, 3, 21));
+            Color c = Color.Lerp(dead, grassed, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.25f, 0.65f, sod)));
+            c = Color.Lerp(c, grazed, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.55f, 0.85f, patch)) * 0.8f);
+            float rafts = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 0.75f, Fbm(x, y, 4, 3, 21)));
             c = Color.Lerp(c, rough, rafts * 0.6f);
             // Per-pixel speckle shared by vertical pairs of pixels (y / 2), scaling brightness by
             // up to ±11%.
@@ -240,7 +240,7 @@ namespace TrainArchitect {
         static Color Earth(int x, int y) {
             Color sand = new Color(0.44f, 0.36f, 0.26f), clay = new Color(0.34f, 0.27f, 0.19f), spoil = new Color(0.58f, 0.56f, 0.52f);
             float n = Fbm(x, y, 8, 4, 31);
-            Color c = Color.Lerp(clay, sand, Mathf.SmoothStep(0.3f, 0.7f, n));
+            Color c = Color.Lerp(clay, sand, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.7f, n)));
             // Tested on 2x2-pixel blocks with period 256, half of Size, so the lumps still tile;
             // only blocks hashing above 0.965 get one.
             if (Hash(x / 2, y / 2, 256, 33) > 0.965f) c = Color.Lerp(c, spoil, 0.7f); // a lump of tipped spoil
@@ -257,7 +257,7 @@ namespace TrainArchitect {
             // pixel is pure dirt.
             float big = Value(x, y, 64, 51) * 0.6f + Value(x, y, 128, 53) * 0.4f;
             Color c = Color.Lerp(stone, bright, Value(x, y, 32, 55));
-            c = Color.Lerp(dirt, c, Mathf.SmoothStep(0.3f, 0.5f, big));
+            c = Color.Lerp(dirt, c, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.5f, big)));
             c *= 1f + (Hash(x, y, Size, 57) - 0.5f) * 0.25f;
             c.a = 1;
             return c;
@@ -274,7 +274,7 @@ namespace TrainArchitect {
             Color c = Color.Lerp(soil, crest, furrows);
             // The green is weighted by the furrow value, so it gathers on crests and never reaches
             // the troughs.
-            c = Color.Lerp(c, grazed, Mathf.SmoothStep(0.55f, 0.8f, Value(x, y, 16, 63) * furrows) * 0.6f);
+            c = Color.Lerp(c, grazed, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.55f, 0.8f, Value(x, y, 16, 63) * furrows)) * 0.6f);
             c *= 1f + (Hash(x, y, Size, 65) - 0.5f) * 0.15f;
             c.a = 1;
             return c;
@@ -290,7 +290,7 @@ namespace TrainArchitect {
             // Joints sit near each band's peak and trough (|band| > 0.97) and are broken into
             // 8-pixel-wide runs by the hash, so they appear as dashed dark lines.
             if (Mathf.Abs(band) > 0.97f && Hash(x / 8, y, 64, 45) > 0.4f) c = Color.Lerp(c, dark * 0.7f, 0.6f); // joints in the bedding
-            c = Color.Lerp(c, moss, Mathf.SmoothStep(0.68f, 0.8f, Fbm(x, y, 8, 3, 47)) * 0.5f);
+            c = Color.Lerp(c, moss, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.68f, 0.8f, Fbm(x, y, 8, 3, 47))) * 0.5f);
             c *= 1f + (Hash(x, y, Size, 49) - 0.5f) * 0.12f;
             c.a = 1;
             return c;
