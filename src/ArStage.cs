@@ -566,6 +566,8 @@ namespace TrainArchitect
                 return;
             }
             else if (pinching && Input.touchCount == 0) { pinching = false; Prefs.Set("ar.size", scale); }
+            // One finger lifted: the next two-finger frame records the fingers afresh.
+            else if (Input.touchCount == 1) pinchDistance = 0f;
 
             if (Application.isEditor)   // Mouse-wheel zoom helps testing without a touch screen.
             {

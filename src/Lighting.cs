@@ -91,7 +91,7 @@ namespace TrainArchitect {
         /// always applies.
         /// </summary>
         Color colour = Color.black;
-        float strength = -1;
+        float strength = -1, reach = -1;
         bool casting = true;
 
         /// Collects the materials named "window…" and "lamp…" (or those starting with `material`)
@@ -177,11 +177,13 @@ namespace TrainArchitect {
             // The strength is 0.35 by day, 0.74 at dusk and 1 at night, or 0 for black whatever
             // the time.
             float s = c == Color.black ? 0 : 0.35f + 0.65f * DayLight.Dark;
-            // Skips the work when colour, cycle strength and the cast flag are all the same as
-            // last time.
-            if (c == colour && Mathf.Approximately(s, strength) && cast == casting) return;
+            float r = range * DayLight.scale;
+            // Skips the work when colour, cycle strength, lamp range and the cast flag are all the
+            // same as last time.
+            if (c == colour && Mathf.Approximately(s, strength) && Mathf.Approximately(r, reach) && cast == casting) return;
             colour = c;
             strength = s;
+            reach = r;
             casting = cast;
             foreach (Material m in glass) {
                 Color e = c * (1.6f * s);
@@ -192,7 +194,6 @@ namespace TrainArchitect {
                 if (s > 0) { m.EnableKeyword("_EMISSIVE"); m.EnableKeyword("_EMISSION"); }
                 else { m.DisableKeyword("_EMISSIVE"); m.DisableKeyword("_EMISSION"); }
             }
-            float r = range * DayLight.scale;
             foreach (Light l in lights) {
                 // Off by day even when cast is set, because Dark is 0 then.
                 l.enabled = cast && s > 0 && DayLight.Dark > 0;

@@ -97,7 +97,8 @@ namespace TrainArchitect
             var s = new StringBuilder();
             foreach (char c in name.Trim())
                 s.Append(Array.IndexOf(bad, c) >= 0 || c == '/' || c == ':' ? '_' : c);
-            return s.Length > 0 ? s.ToString() : "layout";
+            // A name of dots alone would be this folder or its parent.
+            return s.ToString().Trim('.').Length > 0 ? s.ToString() : "layout";
         }
 
         // A model's key: the maker, lower-cased, and the part number together.

@@ -112,7 +112,7 @@ namespace TrainArchitect
             stop = true;
             // Closing the socket makes a pending blocking read end, so the worker loop can reach
             // its stop check.
-            if (client != null) client.Close();
+            client?.Close();
         }
     }
 }

@@ -368,7 +368,7 @@ namespace TrainArchitect
                 if (tg.rails == null) continue;
                 foreach (var r in tg.rails)
                 {
-                    if (r.kind == "blade" && r.open != null) continue;     // moves at runtime
+                    if (r.kind == "blade" && r.open != null && r.leg != null) continue;     // moves at runtime
                     var p = Coords.ToUnity(r.points);
                     var (side, head) = EdgeRailColours(p.Count, tg.rail_look, r.side_rgb, r.head_rgb);
                     // OneRail is not shifted: each rail path is already the rail's own centre
@@ -2318,13 +2318,11 @@ namespace TrainArchitect
                         Box(piers, "pier", new Vector3(foot.x, foot.y + h / 2f, foot.z),
                             new Vector3((float)p.width_mm / 1000f, h, 0.012f), fwd, pierMat);
                 }
-                // Joints are only added when there is body, and the kit pier's branches below
-                // always add to body.
+                // Body and joints are each added when kit piers gave them something.
                 if (body.vertices.Count > 0)
-                {
                     AddMesh(piers, "Maerklin piers", body.ToMesh("maerklin piers"), Materials.Lit(new Color(0.6f, 0.59f, 0.56f)));
+                if (joints.vertices.Count > 0)
                     AddMesh(piers, "Maerklin pier joints", joints.ToMesh("maerklin pier joints"), Materials.Lit(new Color(0.46f, 0.45f, 0.43f)));
-                }
             }
 
             if (g.waters != null && g.waters.Count > 0)
