@@ -2523,9 +2523,9 @@ namespace TrainArchitect
             float y = foot.y;
             foreach (var piece in stack)
             {
-                // Each piece is [article, height in mm]; heights are read as doubles.
+                // Each piece is [article, height in mm].
                 string kind = (string)piece[0];
-                float h = (float)(double)piece[1] / 1000f;
+                float h = (float)piece[1] / 1000f;
                 // This article becomes a single joint-coloured block 4mm wider and deeper than the
                 // pier.
                 if (kind == "7250")

@@ -350,7 +350,7 @@ namespace TrainArchitect
             {
                 // Replays at ten frames a second and wraps, so 50 recorded frames loop every 5
                 // seconds.
-                offlineNext = Time.time + 0.1f;
+                offlineNext = Time.time + TrainViews.FrameInterval;
                 Handle(offlineFrames[offlineIndex]);
                 offlineIndex = (offlineIndex + 1) % offlineFrames.Length;
             }
