@@ -39,6 +39,8 @@ namespace TrainArchitect
         bool modelsDirty, framesDirty;
         float nextWrite;
         Task writing;
+        // Set by a job that failed; the next write runs it on the calling thread.
+        Action putBack;
 
         public static string Dir => Path.Combine(Application.persistentDataPath, "Layouts");
 
@@ -183,6 +185,8 @@ namespace TrainArchitect
         void Write(bool now)
         {
             if (folder == null || (writing != null && !writing.IsCompleted)) return;
+            putBack?.Invoke();
+            putBack = null;
             // Everything the job needs is copied here on the calling thread, so the background
             // task never reads fields that Model and Frame keep changing.
             string dir = folder;
@@ -223,7 +227,7 @@ namespace TrainArchitect
                     Debug.LogWarning("saving the layout: " + e.Message);
                     // What failed is pending again for the next write, unless another layout has
                     // taken the folder over since.
-                    if (dir == folder) { geometryLine = geometryLine ?? geo; modelsDirty |= m != null; framesDirty |= f != null; }
+                    putBack = () => { if (dir == folder) { geometryLine = geometryLine ?? geo; modelsDirty |= m != null; framesDirty |= f != null; } };
                 }
             };
             // Flush runs the job inline. Otherwise it runs on the thread pool, and writing lets
